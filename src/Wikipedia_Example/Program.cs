@@ -13,10 +13,10 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Util;
-using Version = Lucene.Net.Util.Version;
+using Version = Lucene.Net.Util.LuceneVersion;
 
 namespace Wikipedia_Example
 {
@@ -60,7 +60,7 @@ namespace Wikipedia_Example
         {
             if (LoadConfig())
             {
-                analyzer = new StandardAnalyzer(Version.LUCENE_29);
+                analyzer = new StandardAnalyzer(Version.LUCENE_48);
 
                 #region Input
 
@@ -120,7 +120,7 @@ namespace Wikipedia_Example
             LucandraReader readOnlyLucandraReader = new LucandraReader(indexName);
             IndexSearcher searcher = new IndexSearcher(readOnlyLucandraReader);
 
-            QueryParser parser = new QueryParser(Version.LUCENE_29, "title", analyzer);
+            QueryParser parser = new QueryParser(Version.LUCENE_48, "title", analyzer);
 
             string[] printFields = new string[] { "page_id", "page_title" };
 
@@ -141,24 +141,24 @@ namespace Wikipedia_Example
                     TopDocs topDocs = searcher.Search(parsedQuery, 10);
                     stopwatch.Stop();
 
-                    Console.WriteLine("Search completed in {0}.  {1} documents returned/{2} total hits.", stopwatch.Elapsed, topDocs.scoreDocs.Length, topDocs.totalHits);
+                    Console.WriteLine("Search completed in {0}.  {1} documents returned/{2} total hits.", stopwatch.Elapsed, topDocs.ScoreDocs.Length, topDocs.TotalHits);
 
-                    if (topDocs.scoreDocs.Length > 0)
+                    if (topDocs.ScoreDocs.Length > 0)
                     {
                         Console.Write("Enumerate results? (Y/N): ");
                         string read = Console.ReadLine();
                         if (read.ToLower() == "y")
                         {
-                            for (int i = 0; i < topDocs.scoreDocs.Length; i++)
+                            for (int i = 0; i < topDocs.ScoreDocs.Length; i++)
                             {
-                                var doc = searcher.Doc(topDocs.scoreDocs[i].doc);
+                                var doc = searcher.Doc(topDocs.ScoreDocs[i].Doc);
 
                                 Console.WriteLine();
-                                Console.WriteLine("Document {0} (#{1}) - Score: {2}", i, topDocs.scoreDocs[i].doc, topDocs.scoreDocs[i].score);
-                                foreach (Field field in doc.GetFields())
+                                Console.WriteLine("Document {0} (#{1}) - Score: {2}", i, topDocs.ScoreDocs[i].Doc, topDocs.ScoreDocs[i].Score);
+                                foreach (Field field in doc.Fields)
                                 {
-                                    if (printFields.Contains(field.Name()))
-                                        Console.WriteLine("   * {0} = {1}", field.Name(), field.StringValue());
+                                    if (printFields.Contains(field.Name))
+                                        Console.WriteLine("   * {0} = {1}", field.Name, field.GetStringValue());
                                 }
                             }
                         }
