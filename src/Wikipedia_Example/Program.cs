@@ -120,7 +120,7 @@ namespace Wikipedia_Example
             LucandraReader readOnlyLucandraReader = new LucandraReader(indexName);
             IndexSearcher searcher = new IndexSearcher(readOnlyLucandraReader);
 
-            QueryParser parser = new QueryParser(Version.LUCENE_48, "title", analyzer);
+            QueryParser parser = new QueryParser(Version.LUCENE_48, "page_title", analyzer);
 
             string[] printFields = new string[] { "page_id", "page_title" };
 

@@ -41,16 +41,18 @@ namespace Wikipedia_Example.Tests
         #endregion
 
         [Fact]
-        public void IndexThenSearchFindsPagesByTitleAndUnstoredText()
+        public void IndexThenSearchFindsPagesByTitleAndUnstoredTextPastABadQuery()
         {
             string folder = NewWorkingFolder(true);
             Run(folder, "1\n\n");
 
-            string output = Run(folder, "2\npage_title:albedo\ny\nrev_text:stateless\ny\nexit\n\n");
+            string output = Run(folder, "2\npage_title:albedo\ny\ntitle:(\nrev_text:stateless\ny\nAutism\ny\nexit\n\n");
 
             Assert.Contains("page_id = 39", output);
             Assert.Contains("page_title = Albedo", output);
+            Assert.Contains("Error: ", output);
             Assert.Contains("page_title = Anarchism", output);
+            Assert.Contains("page_title = Autism", output);
         }
 
         [Fact]
