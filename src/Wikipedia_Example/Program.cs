@@ -281,6 +281,7 @@ namespace Wikipedia_Example
             positionWriter.Position = 0;
             byte[] buffer = BitConverter.GetBytes(position);
             positionWriter.Write(buffer, 0, buffer.Length);
+            positionWriter.Flush();
             position++;
         }
         #endregion

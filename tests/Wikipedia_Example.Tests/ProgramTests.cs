@@ -41,13 +41,15 @@ namespace Wikipedia_Example.Tests
         #endregion
 
         [Fact]
-        public void IndexThenSearchFindsPagesByTitleAndUnstoredTextPastABadQuery()
+        public void IndexTwiceThenSearchFindsEachPageOnceByTitleAndUnstoredTextPastABadQuery()
         {
             string folder = NewWorkingFolder(true);
+            Run(folder, "1\n\n");
             Run(folder, "1\n\n");
 
             string output = Run(folder, "2\npage_title:albedo\ny\ntitle:(\nrev_text:stateless\ny\nAutism\ny\nexit\n\n");
 
+            Assert.Contains("1 documents returned/1 total hits", output.Split("Query> ")[1]);
             Assert.Contains("page_id = 39", output);
             Assert.Contains("page_title = Albedo", output);
             Assert.Contains("Error: ", output);
