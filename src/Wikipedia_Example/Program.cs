@@ -16,7 +16,6 @@ using Lucene.Net.Index;
 using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Util;
-using Version = Lucene.Net.Util.LuceneVersion;
 
 namespace Wikipedia_Example
 {
@@ -60,7 +59,7 @@ namespace Wikipedia_Example
         {
             if (LoadConfig())
             {
-                analyzer = new StandardAnalyzer(Version.LUCENE_48);
+                analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
 
                 #region Input
 
@@ -120,7 +119,7 @@ namespace Wikipedia_Example
             LucandraReader readOnlyLucandraReader = new LucandraReader(indexName);
             IndexSearcher searcher = new IndexSearcher(readOnlyLucandraReader);
 
-            QueryParser parser = new QueryParser(Version.LUCENE_48, "page_title", analyzer);
+            QueryParser parser = new QueryParser(LuceneVersion.LUCENE_48, "page_title", analyzer);
 
             string[] printFields = new string[] { "page_id", "page_title" };
 
