@@ -206,17 +206,17 @@ namespace Wikipedia_Example
                             string pageXml = reader.ReadOuterXml();
                             XDocument doc = XDocument.Parse(pageXml);
 
-                            XElement xelement = doc.Root;
+                            XElement pageEl = doc.Root;
                             string nameSpace = "http://www.mediawiki.org/xml/export-0.4/";
 
                             WikiPage page = new WikiPage()
                             {
-                                ID = xelement.Element(XName.Get("id", nameSpace)).Value,
-                                Title = xelement.Element(XName.Get("title", nameSpace)).Value,
+                                ID = pageEl.Element(XName.Get("id", nameSpace)).Value,
+                                Title = pageEl.Element(XName.Get("title", nameSpace)).Value,
                                 Revisions = new List<WikiPageRevision>()
                             };
 
-                            foreach (var revisionEl in xelement.Elements(XName.Get("revision", nameSpace)))
+                            foreach (var revisionEl in pageEl.Elements(XName.Get("revision", nameSpace)))
                             {
                                 var contribEl = revisionEl.Element(XName.Get("contributor", nameSpace));
 
